@@ -140,8 +140,18 @@ namespace LicxGenerator
                         // Skip design-time assemblies.
                         if (fileName.IndexOf(".design.", StringComparison.OrdinalIgnoreCase) > 0) continue;
 
-                        Assembly nextAssembly = Assembly.LoadFrom(assemblyFile);
-                        loadedAssemblies.Add(nextAssembly);
+                        // A library that is not a .NET assembly is listed as an error, and the rest still load.
+                        try
+                        {
+                            Assembly nextAssembly = Assembly.LoadFrom(assemblyFile);
+                            loadedAssemblies.Add(nextAssembly);
+                        }
+                        catch (BadImageFormatException exc)
+                        {
+                            errorList.AppendLine();
+                            errorList.AppendLine("Unable to load assembly: " + assemblyFile);
+                            errorList.AppendLine("  " + exc.Message);
+                        }
                     }
                 }
             }

@@ -122,13 +122,15 @@ namespace LicxGenerator.Tests
         public void UnprocessableAssemblyIsListedAfterTheEntries()
         {
             Put(Dependent, "Dependent.dll");
+            File.WriteAllText(In("Native.dll"), "not an assembly");
 
             Assert.Equal(0, Run("-s", dir));
             string[] lines = File.ReadAllLines(In("licenses.licx"));
-            Assert.Equal(new[] { "Fixtures.Meter, Dependent", "", "",
-                                 "Unable to process assembly: Dependent, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null" },
+            Assert.Equal(new[] { "Fixtures.Meter, Dependent", "", "", "Unable to load assembly: " + In("Native.dll") },
                          lines[..4]);
-            Assert.Contains("Controls", lines[4]);
+            Assert.Equal(new[] { "", "Unable to process assembly: Dependent, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null" },
+                         lines[5..7]);
+            Assert.Contains("Controls", lines[7]);
         }
     }
 }
