@@ -238,8 +238,6 @@ namespace LicxGenerator
                     // Only types that have this attribute should be used in the "licenses.licx" file.
                     foreach (var attribute in type.GetCustomAttributes(typeof(LicenseProviderAttribute), true))
                     {
-                        var nextAttr = attribute as Attribute;
-
                         // Create a fully qualifed name for this type. Example:
                         // "SampleApp.CtrlSample, SampleApp_Assembly"
                         string completeTypeName = type.FullName + ", " + asmName;
